@@ -157,18 +157,15 @@ namespace ARP_Modifier
                         string sProdChoice = key.GetValue(REG_PRODUCT_CHOICE).ToString();
                         if (sProdChoice != null)
                         {
-                            // The text match includes the trailing space of the constant, so only
-                            // "standard " matches, not "standard". The digit forms match without
-                            // it.
-                            if (sProdChoice == "0" || sProdChoice.ToLower() == STANDARD_EDITION.ToLower())
+                            if (sProdChoice == "0" || sProdChoice.ToLower() == STANDARD_EDITION.ToLower().Trim())
                             {
                                 m_sProdEdition = STANDARD_EDITION;
                             }
-                            else if (sProdChoice == "1" || sProdChoice.ToLower() == CAD_EDITION.ToLower())
+                            else if (sProdChoice == "1" || sProdChoice.ToLower() == CAD_EDITION.ToLower().Trim())
                             {
                                 m_sProdEdition = CAD_EDITION;
                             }
-                            else if (sProdChoice == "2" || sProdChoice.ToLower() == EXTREME_EDITION.ToLower())
+                            else if (sProdChoice == "2" || sProdChoice.ToLower() == EXTREME_EDITION.ToLower().Trim())
                             {
                                 m_sProdEdition = EXTREME_EDITION;
                             }
