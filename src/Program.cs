@@ -252,10 +252,10 @@ namespace ARP_Modifier
                     sInternational = "International ";
                 }
 
-                char[] pCharsToTrim = { '.' };
+                char[] versionSeparator = { '.' };
                 // Keeps only the major part, e.g. "20.1.3" becomes "20". A version without a dot
                 // is kept whole.
-                m_sVersion = m_sVersion.Split(pCharsToTrim)[0];
+                m_sVersion = m_sVersion.Split(versionSeparator)[0];
 
 
                 //Now that we know what platform we are on, we can modify the ARP
